@@ -1,0 +1,14 @@
+namespace SplitterStudio.Application.Services;
+
+/// <summary>
+/// Page size is in inches; requests with identical fields compare equal as values.
+/// </summary>
+public sealed record PrintRequest(
+    string PrinterName,
+    string DocumentName,
+    bool Landscape,
+    short Copies,
+    decimal WidthInches,
+    decimal HeightInches);
+
+public sealed record PrintJobHandle(int JobId, string PrinterName, string DocumentName);
