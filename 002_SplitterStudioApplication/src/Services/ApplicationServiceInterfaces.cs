@@ -107,10 +107,9 @@ public interface IDocumentationGenerator
 public interface IZipPackager
 {
     /// <summary>
-    /// Each tuple pairs two strings, so callers should check the implementation for which one is
-    /// the file path and which is the entry name.
+    /// Each tuple pairs the file to pack with its entry name inside the archive.
     /// </summary>
-    string CreateZip(IReadOnlyList<(string, string)> files, string zipFilePath, IProgressSink progress);
+    string CreateZip(IReadOnlyList<(string SourceFilePath, string RelativePath)> files, string zipFilePath, IProgressSink progress);
 }
 
 /// <summary>

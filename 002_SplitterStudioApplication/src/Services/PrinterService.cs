@@ -12,3 +12,8 @@ public sealed record PrintRequest(
     decimal HeightInches);
 
 public sealed record PrintJobHandle(int JobId, string PrinterName, string DocumentName);
+
+/// <summary>
+/// An installed printer; IsDefault marks the system default.
+/// </summary>
+public sealed record PrinterInfo(string Name, bool IsDefault);

@@ -68,10 +68,10 @@ public static class TilingEngine
                     ContentOnSheet = contentOnSheet,
                     SheetImagePixels = request.SheetImagePixels,
                     Edges = new TileEdges(
-                        Left: col == 0 ? TileEdgeKind.Trim : TileEdgeKind.Overlap,
-                        Top: row == 0 ? TileEdgeKind.Trim : TileEdgeKind.Overlap,
-                        Right: x + contentWidth < request.CanvasPixels.Width ? TileEdgeKind.Overlap : TileEdgeKind.Trim,
-                        Bottom: y + contentHeight < request.CanvasPixels.Height ? TileEdgeKind.Overlap : TileEdgeKind.Trim),
+                        Left: col == 0 ? TileEdgeKind.Trim : TileEdgeKind.Seam,
+                        Top: row == 0 ? TileEdgeKind.Trim : TileEdgeKind.Seam,
+                        Right: x + contentWidth < request.CanvasPixels.Width ? TileEdgeKind.Seam : TileEdgeKind.Trim,
+                        Bottom: y + contentHeight < request.CanvasPixels.Height ? TileEdgeKind.Seam : TileEdgeKind.Trim),
                     FillsWidth = contentWidth == request.SheetContentPixels.Width,
                     FillsHeight = contentHeight == request.SheetContentPixels.Height,
                 });

@@ -111,7 +111,7 @@ public sealed class VipsImageEngine : IImageEngine
                 // scale of 1.2.
                 var hScale = (double)outputPixels.Width / cropped.Width;
                 var vScale = (double)outputPixels.Height / cropped.Height;
-                working = cropped.Resize(hScale, vScale: vScale);
+                working = cropped.Resize(hScale, vscale: vScale);
             }
 
             switch (format)

@@ -15,7 +15,7 @@ public sealed class GdiPrintService : IPrintService
     private readonly IAppLog _log;
 
     // Last job status observed by QueryStatus per document name. Used to keep
-    // reporting a terminal state (Complete/Cancelled/Failed) even after the
+    // reporting a terminal state (Completed/Cancelled/Failed) even after the
     // spooler purges the job record.
     private readonly ConcurrentDictionary<string, int> _lastObservedStatus = new();
 
@@ -164,7 +164,7 @@ public sealed class GdiPrintService : IPrintService
             // otherwise assume it printed.
             return (lastFlags & 0x662) != 0
                 ? PrintJobStatus.Failed
-                : PrintJobStatus.Complete;
+                : PrintJobStatus.Completed;
         }
 
         // No prior observation - we never saw this job, so honestly report Unknown.
@@ -189,9 +189,9 @@ public sealed class GdiPrintService : IPrintService
         // Ordinary progression.
         if ((status & 0x10) != 0) return PrintJobStatus.Printing;  // PRINTING
         if ((status & 0x8) != 0) return PrintJobStatus.Spooling;   // SPOOLING
-        if ((status & 0x3080) != 0) return PrintJobStatus.Complete; // PRINTED | COMPLETE | RETAINED
+        if ((status & 0x3080) != 0) return PrintJobStatus.Completed; // PRINTED | COMPLETE | RETAINED
 
-        return PrintJobStatus.Queued;
+        return PrintJobStatus.Submitted;
     }
 
     /// <summary>
