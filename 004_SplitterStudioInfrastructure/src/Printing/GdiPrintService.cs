@@ -253,15 +253,11 @@ public sealed class GdiPrintService : IPrintService
                     return results;
                 }
 
+                // Level 1 returns the records inline, one after another.
                 for (var i = 0; i < returned; i++)
                 {
-                    var ptrBase = Marshal.ReadIntPtr(buffer, i * IntPtr.Size);
-                    if (ptrBase == IntPtr.Zero)
-                    {
-                        continue;
-                    }
-
-                    var info = Marshal.PtrToStructure<WinspoolNative.JOB_INFO_1>(ptrBase);
+                    var info = Marshal.PtrToStructure<WinspoolNative.JOB_INFO_1>(
+                        buffer + i * Marshal.SizeOf<WinspoolNative.JOB_INFO_1>());
                     results.Add(info);
                 }
             }
