@@ -38,6 +38,8 @@ public partial class App : Microsoft.UI.Xaml.Application
         if (imagePath != null) LaunchImagePath = Path.GetFullPath(imagePath);
 
         MainWindow = new MainWindow(Services);
+        // Flushes the log file, as DependencyRegistration.Build asks, when the window closes.
+        MainWindow.Closed += (_, _) => DependencyRegistration.ShutdownLogging();
         MainWindow.Activate();
     }
 }

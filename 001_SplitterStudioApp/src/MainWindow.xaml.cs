@@ -249,6 +249,34 @@ public sealed partial class MainWindow
         }
     }
 
+    private void OnRetryTileClick(
+        object sender,
+        RoutedEventArgs e )
+    {
+        // Each queue row gets its QueueItem as DataContext from the item template.
+        if ( ( sender as FrameworkElement )?.DataContext is QueueItem item )
+        {
+            Vm.RetryTileCommand.Execute( item );
+        }
+    }
+
+    private void OnSkipTileClick(
+        object sender,
+        RoutedEventArgs e )
+    {
+        if ( ( sender as FrameworkElement )?.DataContext is QueueItem item )
+        {
+            Vm.SkipTileCommand.Execute( item );
+        }
+    }
+
+    private void OnCancelClick(
+        object sender,
+        RoutedEventArgs e )
+    {
+        Vm.CancelCurrentWork();
+    }
+
     private void OnRefreshPrintersClick(
         object sender,
         RoutedEventArgs e )

@@ -190,12 +190,12 @@ public sealed class PreviewCanvas : ContentControl
             {
                 // Only real overlap edges are tinted; each strip starts at the content origin and
                 // is overlap-wide.
-                if (tile.Edges.Left == TileEdgeKind.OverlapReal && ovL > 0.5f)
+                if (tile.Edges.Left == TileEdgeKind.Seam && ovL > 0.5f)
                 {
                     ds.FillRectangle((float)tile.ContentOnCanvas.X * scale, (float)tile.ContentOnCanvas.Y * scale,
                         ovL, (float)tile.ContentOnCanvas.Height * scale, Color.FromArgb(90, 255, 140, 0));
                 }
-                if (tile.Edges.Top == TileEdgeKind.OverlapReal && ovT > 0.5f)
+                if (tile.Edges.Top == TileEdgeKind.Seam && ovT > 0.5f)
                 {
                     ds.FillRectangle((float)tile.ContentOnCanvas.X * scale, (float)tile.ContentOnCanvas.Y * scale,
                         (float)tile.ContentOnCanvas.Width * scale, ovT, Color.FromArgb(90, 255, 140, 0));
