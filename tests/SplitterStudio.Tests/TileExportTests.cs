@@ -38,6 +38,12 @@ public class TileExportTests
             Assert.Equal(artifact.Spec.SheetImagePixels, new PixelSize(image.Width, image.Height));
         }
         Assert.Equal(layout.Tiles.Count, sink.Reports[^1].Current);
+        // The label is written in black 4 mm (8 px) in from the sheet's top-left corner.
+        using (var first = NetVips.Image.NewFromFile(result.Tiles[0].FilePath))
+        using (var labelArea = first[0].ExtractArea(8, 8, 30, 12))
+        {
+            Assert.True(labelArea.Min() < 100);
+        }
 
         // The last column is partial: its bleed band repeats the content, and past it the sheet is white.
         var partial = result.Tiles.Single(a => a.Spec.Row == 0 && a.Spec.Col == layout.Cols - 1);
