@@ -69,6 +69,11 @@ public class ProjectTests
         var loaded = store.Load();
 
         Assert.Equal((folder, 80), (loaded.DefaultExportFolder, loaded.JpegQuality));
+
+        // An unreadable settings file gives the defaults rather than an error.
+        File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "SplitterStudio", "settings.json"), "{ not json");
+        Assert.Null(store.Load().DefaultExportFolder);
     }
 
     [Fact]
