@@ -926,9 +926,8 @@ public partial class MainViewModel : ObservableObject
         Cols = doc.Cols;
         PosterWidthMm = (double)doc.PosterWidthMm;
         PosterHeightMm = (double)doc.PosterHeightMm;
-        // The custom-paper flag follows the saved paper name, so a project saved on Custom paper
-        // reopens on it.
-        UseCustomPaper = doc.PaperName == "Custom";
+        // OnSelectedPaperChanged sets the custom-paper flag from the name, so a project saved on
+        // Custom paper reopens on it.
         SelectedPaper = doc.PaperName;
         CustomPaperW = (double)doc.CustomPaperWidthMm;
         CustomPaperH = (double)doc.CustomPaperHeightMm;
