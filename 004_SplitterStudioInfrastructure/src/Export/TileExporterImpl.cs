@@ -123,19 +123,7 @@ public sealed class TileExporterImpl : ITileExporter
         // The resolution (pixels per millimetre) lets other programs size the sheet physically.
         var perMm = (double)(request.Dpi.Value / Length.MmPerInch);
         using var output = marked.Copy(xres: perMm, yres: perMm);
-
-        switch (format)
-        {
-            case TileFileFormat.Png:
-                output.Pngsave(file);
-                break;
-            case TileFileFormat.Jpeg:
-                output.Jpegsave(file, q: jpegQuality);
-                break;
-            case TileFileFormat.Tiff:
-                output.Tiffsave(file, compression: Enums.ForeignTiffCompression.Lzw);
-                break;
-        }
+        VipsImageEngine.Save(output, file, format, jpegQuality);
     }
 
     private static void DrawMarks(MutableImage sheet, TileSpec tile, TilingRequest request)

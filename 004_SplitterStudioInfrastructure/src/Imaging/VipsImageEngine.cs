@@ -114,33 +114,41 @@ public sealed class VipsImageEngine : IImageEngine
                 working = cropped.Resize(hScale, vscale: vScale);
             }
 
-            switch (format)
-            {
-                case TileFileFormat.Png:
-                    // The file extension of destFile picks the encoder here; the other formats
-                    // name their saver directly.
-                    working.WriteToFile(destFile);
-                    break;
-
-                case TileFileFormat.Jpeg:
-                    working.Jpegsave(destFile, q: jpegQuality);
-                    break;
-
-                case TileFileFormat.Tiff:
-                    working.Tiffsave(
-                        destFile,
-                        compression: Enums.ForeignTiffCompression.Lzw);
-                    break;
-
-                default:
-                    throw new ArgumentOutOfRangeException(nameof(format));
-            }
+            Save(working, destFile, format, jpegQuality);
         }
         finally
         {
             // The crop is disposed by its own using, so only a resized copy is disposed here;
             // disposing the crop twice is avoided.
             if (!ReferenceEquals(working, cropped)) working.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Encodes an image in a tile file format; the tile exporter saves its sheets through here too.
+    /// </summary>
+    internal static void Save(Image image, string destFile, TileFileFormat format, int jpegQuality)
+    {
+        switch (format)
+        {
+            case TileFileFormat.Png:
+                // The file extension of destFile picks the encoder here; the other formats
+                // name their saver directly.
+                image.WriteToFile(destFile);
+                break;
+
+            case TileFileFormat.Jpeg:
+                image.Jpegsave(destFile, q: jpegQuality);
+                break;
+
+            case TileFileFormat.Tiff:
+                image.Tiffsave(
+                    destFile,
+                    compression: Enums.ForeignTiffCompression.Lzw);
+                break;
+
+            default:
+                throw new ArgumentOutOfRangeException(nameof(format));
         }
     }
 
