@@ -44,13 +44,16 @@ public class PlanningTests
         Assert.Equal(new PixelRect(777, 0, 787, 545), layout.Tiles[1].ContentOnCanvas);
     }
 
-    [Fact]
-    public void ALayoutWithNoPrintableAreaIsRejected()
+    [Theory]
+    [InlineData(2)]
+    [InlineData(1)] // one row of no height gives an artwork with no aspect to crop to
+    public void ALayoutWithNoPrintableAreaIsRejected(int rows)
     {
         // 143.5 mm margins leave 10 mm of paper height, all of it taken by the bleed.
         var ex = Assert.Throws<InvalidLayoutException>(() => TestSupport.Plan(1200, 900, i => i with
         {
             MarginTopMm = 143.5m, MarginBottomMm = 143.5m, MarginLeftMm = 143.5m, MarginRightMm = 143.5m,
+            Rows = rows, OverlapMm = 0,
         }));
         Assert.Contains("printable area is too small", ex.Message);
     }
@@ -106,12 +109,18 @@ public class PlanningTests
         Assert.Equal(new[] { "A1", "A2", "A3", "B1" }, layout.Tiles.Take(4).Select(t => t.Label));
     }
 
-    [Fact]
-    public void AnOverlapThatFillsTheSheetIsDroppedWithAWarning()
+    [Theory]
+    [InlineData(500)]
+    [InlineData(300)] // fills the 277 mm height of the landscape sheet's content, not its 400 mm width
+    public void AnOverlapThatFillsTheSheetIsDroppedWithAWarning(int overlapMm)
     {
-        var outcome = TestSupport.Plan(1200, 900, i => i with { OverlapMm = 500 });
+        var outcome = TestSupport.Plan(1200, 900, i => i with
+        {
+            UseTargetSizeMode = true, PosterWidthMm = 1000, PosterHeightMm = 600, OverlapMm = overlapMm,
+        });
 
         Assert.Equal((0L, 0L), (outcome.Layout.Request.OverlapPxX, outcome.Layout.Request.OverlapPxY));
+        Assert.Equal((3, 3), (outcome.Layout.Cols, outcome.Layout.Rows));
         Assert.Contains(outcome.Warnings, w => w.Contains("overlap was ignored"));
     }
 
@@ -120,6 +129,8 @@ public class PlanningTests
     {
         Assert.Equal(PaperCatalog.A4, TilingSessionInput.ResolvePaper(new() { PaperName = "a4" }));
         Assert.Equal(PaperCatalog.A3, TilingSessionInput.ResolvePaper(new() { PaperName = "Custom" }));
+        Assert.Equal((Length.FromInches(11), Length.FromInches(17)),
+            TilingSessionInput.ResolvePaper(new() { PaperName = "Ledger" }).GetSize(Orientation.Portrait));
         var custom = TilingSessionInput.ResolvePaper(new() { UseCustomPaper = true, CustomPaperWidthMm = 100, CustomPaperHeightMm = 150 });
         Assert.Equal((100m, 150m, true), (custom.PortraitWidthMm, custom.PortraitHeightMm, custom.IsCustom));
         Assert.Equal((Length.FromMillimeters(420), Length.FromMillimeters(297)), PaperCatalog.A3.GetSize(Orientation.Landscape));

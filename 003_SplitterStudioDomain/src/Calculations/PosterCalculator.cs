@@ -94,10 +94,11 @@ public static class PosterCalculator
         bool crop = false;
         decimal loss = 0m;
 
-        decimal artAspect = (decimal)artW / artH;
+        // An empty artwork has no aspect; it is left uncropped for BuildRequest to reject.
+        decimal artAspect = artH > 0 ? (decimal)artW / artH : 0m;
         // Mismatches within 0.5% of the artwork aspect are tolerated uncropped, so rounding to
         // whole pixels does not trigger a crop.
-        if (Math.Abs(sourceImage.AspectRatio - artAspect) / artAspect > 0.005m)
+        if (artAspect > 0 && Math.Abs(sourceImage.AspectRatio - artAspect) / artAspect > 0.005m)
         {
             region = CentreCoverCrop(region, artAspect);
             crop = true;
@@ -179,9 +180,9 @@ public static class PosterCalculator
         long ovlX = setup.Dpi.PixelsFromLength(setup.Overlap);
         long ovlY = setup.Dpi.PixelsFromLength(setup.Overlap);
 
-        // An overlap that swallows an entire sheet is a configuration error,
+        // An overlap that swallows an entire sheet on either axis is a configuration error,
         // not something to silently honour.
-        if (ovlX >= capW)
+        if (ovlX >= capW || ovlY >= capH)
         {
             // An oversized overlap is dropped entirely, with a warning, and only when it was asked
             // for; otherwise it is clamped below capacity so the step between sheets stays at
@@ -192,8 +193,8 @@ public static class PosterCalculator
                 return (0, 0);
             }
         }
-        // The vertical overlap is only clamped here, never warned about, so a height shorter than
-        // the width can silently cut it.
+        // Past the check both overlaps already fit, so the clamp acts only on an empty capacity,
+        // which BuildRequest rejects.
         return (Math.Min(ovlX, capW - 1), Math.Min(ovlY, capH - 1));
     }
 

@@ -35,8 +35,8 @@ public static class PaperCatalog
     /// <summary>Tabloid, 11 x 17 inches.</summary>
     public static readonly PaperSize Tabloid = new("Tabloid", 279.4m, 431.8m);
 
-    /// <summary>Ledger, 17 x 22 inches.</summary>
-    public static readonly PaperSize Ledger = new("Ledger", 431.8m, 558.8m);
+    /// <summary>Ledger, 11 x 17 inches: Tabloid's sheet, named for its landscape use.</summary>
+    public static readonly PaperSize Ledger = new("Ledger", 279.4m, 431.8m);
 
     /// <summary>
     /// Order is A-series largest to smallest, then the Imperial sizes; FindByName returns the first
