@@ -58,7 +58,7 @@ public sealed class VipsImageEngine : IImageEngine
             FormatName = DescribeFormat(loader),
             ColorSpace = image.Interpretation.ToString().ToLowerInvariant(),
             BitsPerSample = BitsPerSample(image.Format),
-            HasAlpha = image.Bands > 3 || fields.Contains("alpha"),
+            HasAlpha = image.HasAlpha() || fields.Contains("alpha"),
             HasIccProfile = fields.Contains("icc-profile-data"),
             EmbeddedDpiX = dpiX,
             EmbeddedDpiY = dpiY,
