@@ -297,11 +297,11 @@ public sealed partial class MainWindow
         object sender,
         DragEventArgs e )
     {
+        // The deferral keeps the drag operation open across the awaits below; it is taken
+        // before the first await.
+        var deferral = e.GetDeferral();
         try
         {
-            // The deferral keeps the drag operation open across the awaits below; it is taken
-            // before the first await.
-            var deferral = e.GetDeferral();
             var data = e.DataView;
             if ( data.Contains( Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems ) )
             {
@@ -319,7 +319,6 @@ public sealed partial class MainWindow
                     }
                 }
             }
-            deferral.Complete();
         }
         catch ( Exception ex )
         {
@@ -328,7 +327,9 @@ public sealed partial class MainWindow
         }
         finally
         {
-            // Runs on every path, so the overlay never stays up after a drop, even a failed one.
+            // Runs on every path, so the drag operation is always completed and the overlay never
+            // stays up after a drop, even a failed one.
+            deferral.Complete();
             DropHint.Visibility = Visibility.Collapsed;
         }
     }

@@ -30,6 +30,9 @@ public sealed class PreviewCanvas : ContentControl
     private float _zoom = 1;
     private long _proxyW;
     private long _proxyH;
+    // The newest proxy asked for: a reload shows it again, and an older load that ends later
+    // knows it is stale.
+    private string _proxyPath;
 
     public PreviewCanvas()
     {
@@ -38,6 +41,11 @@ public sealed class PreviewCanvas : ContentControl
         VerticalContentAlignment = VerticalAlignment.Stretch;
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
+        // Subscribed once here rather than in OnLoaded, which runs again on every reload.
+        PointerWheelChanged += OnPointerWheel;
+        PointerMoved += OnPointerMoved;
+        // Leaving the control clears the hover, so listeners never keep a stale tile.
+        PointerExited += (_, _) => TileHovered?.Invoke(null);
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
@@ -63,14 +71,12 @@ public sealed class PreviewCanvas : ContentControl
             UseSharedDevice = true,
         };
         _canvas.Draw += OnDraw;
+        // The new canvas has a device once it is ready; OnUnloaded released the proxy, so it is
+        // loaded again then.
+        _canvas.CreateResources += (_, _) => SetProxy(_proxyPath);
 
         _scroller.Content = _canvas;
         Content = _scroller;
-
-        PointerWheelChanged += OnPointerWheel;
-        PointerMoved += OnPointerMoved;
-        // Leaving the control clears the hover, so listeners never keep a stale tile.
-        PointerExited += (_, _) => TileHovered?.Invoke(null);
     }
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
@@ -87,6 +93,7 @@ public sealed class PreviewCanvas : ContentControl
 
     public async void SetProxy(string filePath)
     {
+        _proxyPath = filePath;
         if (_canvas == null || filePath == null || !File.Exists(filePath))
         {
             return;
@@ -98,7 +105,15 @@ public sealed class PreviewCanvas : ContentControl
         _proxy = null;
         try
         {
-            _proxy = await CanvasBitmap.LoadAsync(_canvas, filePath);
+            var loaded = await CanvasBitmap.LoadAsync(_canvas, filePath);
+            // A newer request made while this one loaded wins, and this bitmap is released.
+            if (filePath != _proxyPath)
+            {
+                loaded.Dispose();
+                return;
+            }
+            _proxy?.Dispose();
+            _proxy = loaded;
             _proxyW = _proxy.SizeInPixels.Width;
             _proxyH = _proxy.SizeInPixels.Height;
             // Fitting runs only after a successful load, and does nothing until a layout is set.

@@ -774,7 +774,15 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        var layout = Plan!.Layout;
+        // The sheet size comes from the current layout, which an input change since generation can
+        // have rejected.
+        if (Plan is null)
+        {
+            await _dialogs.Info("No valid layout", "Choose a valid layout first - printing takes the sheet size from it.").ConfigureAwait(true);
+            return;
+        }
+
+        var layout = Plan.Layout;
         // Orientation comes from the sheet's pixel size at the layout DPI. For example, 2480 ×
         // 3508 px at 300 DPI is 8.27 × 11.69 in, which is portrait.
         var sheetWInches = (decimal)layout.Request.SheetImagePixels.Width / layout.Dpi.Value;
@@ -1004,6 +1012,12 @@ public partial class MainViewModel : ObservableObject
             // The image loads first because LoadImageAsync resets PosterName from the file name.
             // ApplyProjectDocument then overwrites it with the saved name.
             await LoadImageAsync(doc.SourceImagePath).ConfigureAwait(true);
+            // LoadImageAsync reports its own failure; the settings are then left as they were.
+            if (!HasImage)
+            {
+                return;
+            }
+
             ApplyProjectDocument(doc);
             // Forces a final recompute with the fully applied settings, after the intermediate
             // ones triggered by each setter.
