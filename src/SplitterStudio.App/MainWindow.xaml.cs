@@ -1,6 +1,7 @@
 using Microsoft.UI.Xaml;
 using SplitterStudio.App.Services;
 using SplitterStudio.App.ViewModels;
+using SplitterStudio.Application;
 using SplitterStudio.Application.Services;
 using SplitterStudio.Domain.Tiling;
 using System;
@@ -35,8 +36,8 @@ public sealed partial class MainWindow
                 (IAppLog)services.GetService( typeof( IAppLog ) ) );
         // Named elements such as VersionText and Preview exist only after this call.
         InitializeComponent();
-        Title = "Splitter Studio";
-        VersionText.Text = "v1.0.0";
+        Title = ProductInfo.Name;
+        VersionText.Text = "v" + ProductInfo.Version;
         // Branded icon.
         try
         {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using SplitterStudio.Application;
 using SplitterStudio.Application.Services;
 using Windows.Storage;
 using Windows.Storage.Pickers;
@@ -56,7 +57,7 @@ public sealed class DialogService : IDialogService
             SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
         };
         // Only project files are offered; other files cannot be picked here.
-        picker.FileTypeFilter.Add(".splitterproject");
+        picker.FileTypeFilter.Add(ProductInfo.ProjectExtension);
         InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(_owner));
         var file = await picker.PickSingleFileAsync();
         return file?.Path;
@@ -70,7 +71,7 @@ public sealed class DialogService : IDialogService
             SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
         };
         // The picker appends this extension to the chosen name when the user omits it.
-        picker.FileTypeChoices.Add("Splitter Studio Project", new List<string> { ".splitterproject" });
+        picker.FileTypeChoices.Add("Splitter Studio Project", new List<string> { ProductInfo.ProjectExtension });
         InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(_owner));
         var file = await picker.PickSaveFileAsync();
         return file?.Path;

@@ -5,6 +5,7 @@ using System.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
+using SplitterStudio.Application;
 using SplitterStudio.Application.Services;
 using SplitterStudio.Application.Workflows;
 using SplitterStudio.Domain.Calculations;
@@ -972,7 +973,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        var path = await _dialogs.PickSaveProject(SanitizeName(PosterName) + ".splitterproject").ConfigureAwait(true);
+        var path = await _dialogs.PickSaveProject(SanitizeName(PosterName) + ProductInfo.ProjectExtension).ConfigureAwait(true);
         if (path is null)
         {
             return;

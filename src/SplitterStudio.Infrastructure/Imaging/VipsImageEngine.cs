@@ -1,5 +1,6 @@
 using NetVips;
 using SplitterStudio.Application.Services;
+using SplitterStudio.Domain.Dimensions;
 using SplitterStudio.Domain.Models;
 using SplitterStudio.Domain.Tiling;
 using Enums = NetVips.Enums;
@@ -39,12 +40,12 @@ public sealed class VipsImageEngine : IImageEngine
             // libvips stores density as pixels/mm for most loaders → convert to DPI.
             var xres = Convert.ToDouble(image.Get("xres"));
             // Pixels per millimetre times 25.4 gives DPI: a stored 11.811 px/mm becomes 300 DPI.
-            dpiX = (decimal)Math.Round(xres * 25.4, 2);
+            dpiX = (decimal)Math.Round(xres * (double)Length.MmPerInch, 2);
         }
         if (fields.Contains("yres"))
         {
             var yres = Convert.ToDouble(image.Get("yres"));
-            dpiY = (decimal)Math.Round(yres * 25.4, 2);
+            dpiY = (decimal)Math.Round(yres * (double)Length.MmPerInch, 2);
         }
 
         string? loader = fields.Contains("vips-loader") ? image.Get("vips-loader") as string : null;

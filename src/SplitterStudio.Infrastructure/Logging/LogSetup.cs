@@ -1,6 +1,7 @@
 using System.IO;
 using Serilog;
 using Serilog.Events;
+using SplitterStudio.Application;
 
 namespace SplitterStudio.Infrastructure.Logging;
 
@@ -31,7 +32,7 @@ public static class LogSetup
                 outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
             .CreateLogger();
 
-        Log.Information("Splitter Studio {Version} started", "1.0.0");
+        Log.Information("Splitter Studio {Version} started", ProductInfo.Version);
     }
 
     public static void Shutdown()

@@ -51,13 +51,13 @@ public sealed class JsonProjectStore : IProjectStore
         var project = JsonSerializer.Deserialize<ProjectDocument>(json, JsonOptions)
                       ?? throw new InvalidDataException("The project file is empty or corrupt.");
 
-        // Version 1 is the newest format accepted. A higher number is refused outright instead of
-        // being partly loaded.
-        if (project.ProjectVersion > 1)
+        // CurrentVersion is the newest format accepted. A higher number is refused outright instead
+        // of being partly loaded.
+        if (project.ProjectVersion > ProjectDocument.CurrentVersion)
         {
             throw new NotSupportedException(
                 "This project was created with a newer version of Splitter Studio " +
-                $"(project version {project.ProjectVersion}, supported up to 1).");
+                $"(project version {project.ProjectVersion}, supported up to {ProjectDocument.CurrentVersion}).");
         }
 
         // Recents are updated only after the file has parsed and passed the version check.
