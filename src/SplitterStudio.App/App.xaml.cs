@@ -23,7 +23,7 @@ public partial class App : Microsoft.UI.Xaml.Application
         InitializeComponent();
         // The provider is built in the constructor, so it exists before OnLaunched creates the
         // window that receives it.
-        Services = DependencyRegistration.Build(null);
+        Services = DependencyRegistration.Build();
     }
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)

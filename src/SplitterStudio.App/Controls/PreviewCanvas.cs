@@ -157,8 +157,8 @@ public sealed class PreviewCanvas : ContentControl
     {
         if (_layout == null || _canvas == null) return;
         // Sizing the canvas to the scaled layout sets the scroll extent of the ScrollViewer.
-        _canvas.Width = (double)(_layout.CanvasPixels.Width * _zoom);
-        _canvas.Height = (double)(_layout.CanvasPixels.Height * _zoom);
+        _canvas.Width = _layout.CanvasPixels.Width * _zoom;
+        _canvas.Height = _layout.CanvasPixels.Height * _zoom;
         Invalidate();
     }
 
@@ -182,8 +182,8 @@ public sealed class PreviewCanvas : ContentControl
         }
 
         float scale = _zoom;
-        float canvasW = (float)(_layout.CanvasPixels.Width * scale);
-        float canvasH = (float)(_layout.CanvasPixels.Height * scale);
+        float canvasW = _layout.CanvasPixels.Width * scale;
+        float canvasH = _layout.CanvasPixels.Height * scale;
 
         // Backdrop
         ds.FillRectangle(0, 0, canvasW, canvasH, Color.FromArgb(255, 34, 36, 44));
@@ -196,8 +196,8 @@ public sealed class PreviewCanvas : ContentControl
         }
 
         // Overlap visualization (left + top strips), drawn above the proxy with alpha 90.
-        float ovL = (float)(_layout.Request.OverlapPxX * scale);
-        float ovT = (float)(_layout.Request.OverlapPxY * scale);
+        float ovL = _layout.Request.OverlapPxX * scale;
+        float ovT = _layout.Request.OverlapPxY * scale;
         // Strips under half a screen pixel are skipped, as they would not be visible.
         if (ovL > 0.5f || ovT > 0.5f)
         {
@@ -207,13 +207,13 @@ public sealed class PreviewCanvas : ContentControl
                 // is overlap-wide.
                 if (tile.Edges.Left == TileEdgeKind.Seam && ovL > 0.5f)
                 {
-                    ds.FillRectangle((float)tile.ContentOnCanvas.X * scale, (float)tile.ContentOnCanvas.Y * scale,
-                        ovL, (float)tile.ContentOnCanvas.Height * scale, Color.FromArgb(90, 255, 140, 0));
+                    ds.FillRectangle(tile.ContentOnCanvas.X * scale, tile.ContentOnCanvas.Y * scale,
+                        ovL, tile.ContentOnCanvas.Height * scale, Color.FromArgb(90, 255, 140, 0));
                 }
                 if (tile.Edges.Top == TileEdgeKind.Seam && ovT > 0.5f)
                 {
-                    ds.FillRectangle((float)tile.ContentOnCanvas.X * scale, (float)tile.ContentOnCanvas.Y * scale,
-                        (float)tile.ContentOnCanvas.Width * scale, ovT, Color.FromArgb(90, 255, 140, 0));
+                    ds.FillRectangle(tile.ContentOnCanvas.X * scale, tile.ContentOnCanvas.Y * scale,
+                        tile.ContentOnCanvas.Width * scale, ovT, Color.FromArgb(90, 255, 140, 0));
                 }
             }
         }
@@ -221,10 +221,10 @@ public sealed class PreviewCanvas : ContentControl
         // Tile outlines, with labels when zoomed in enough.
         foreach (var tile in _layout.Tiles)
         {
-            float x = (float)tile.ContentOnCanvas.X * scale;
-            float y = (float)tile.ContentOnCanvas.Y * scale;
-            float w = (float)tile.ContentOnCanvas.Width * scale;
-            float h = (float)tile.ContentOnCanvas.Height * scale;
+            float x = tile.ContentOnCanvas.X * scale;
+            float y = tile.ContentOnCanvas.Y * scale;
+            float w = tile.ContentOnCanvas.Width * scale;
+            float h = tile.ContentOnCanvas.Height * scale;
             ds.DrawRectangle(x, y, w, h, Color.FromArgb(160, 0, 200, 255), 1.2f);
             // The label is drawn in screen pixels, offset 6 px right and 4 px down from the tile
             // corner.

@@ -416,8 +416,8 @@ public partial class MainViewModel : ObservableObject
             // 10.0 in.
             if (dpi > 10m)
             {
-                var inW = (decimal)m.WidthPx / dpi;
-                var inH = (decimal)m.HeightPx / (m.EmbeddedDpiY ?? dpi);
+                var inW = m.WidthPx / dpi;
+                var inH = m.HeightPx / (m.EmbeddedDpiY ?? dpi);
                 sb.AppendLine($"At embedded DPI {inW:0.0} × {inH:0.0} inches");
             }
         }
@@ -786,8 +786,8 @@ public partial class MainViewModel : ObservableObject
         var layout = Plan.Layout;
         // Orientation comes from the sheet's pixel size at the layout DPI. For example, 2480 ×
         // 3508 px at 300 DPI is 8.27 × 11.69 in, which is portrait.
-        var sheetWInches = (decimal)layout.Request.SheetImagePixels.Width / layout.Dpi.Value;
-        var sheetHInches = (decimal)layout.Request.SheetImagePixels.Height / layout.Dpi.Value;
+        var sheetWInches = layout.Request.SheetImagePixels.Width / layout.Dpi.Value;
+        var sheetHInches = layout.Request.SheetImagePixels.Height / layout.Dpi.Value;
         var landscape = sheetWInches > sheetHInches;
 
         IsBusy = true;
@@ -1055,8 +1055,7 @@ public partial class MainViewModel : ObservableObject
     {
         // Every character invalid in a file name becomes '_', so "a/b" becomes "a_b". A blank
         // result becomes "poster".
-        var invalid = Path.GetInvalidFileNameChars();
-        foreach (var c in invalid)
+        foreach (var c in Path.GetInvalidFileNameChars())
         {
             name = name.Replace(c, '_');
         }

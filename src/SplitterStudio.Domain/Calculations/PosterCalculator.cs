@@ -104,8 +104,8 @@ public static class PosterCalculator
             crop = true;
             // Loss is the share of source area discarded; a 3000x2000 image cropped to 2000x2000
             // loses 33.3%.
-            loss = 100m * (1m - (decimal)(region.Width * (long)region.Height) /
-                                 (decimal)((long)sourceImage.Width * sourceImage.Height));
+            loss = 100m * (1m - (decimal)(region.Width * region.Height) /
+                                 (decimal)(sourceImage.Width * sourceImage.Height));
             warnings.Add(
                 $"The selected grid does not match the image aspect ratio. " +
                 $"The image edges will be cropped ({loss:0.#}% of the image area) to avoid stretching.");

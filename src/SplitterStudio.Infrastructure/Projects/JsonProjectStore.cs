@@ -79,12 +79,11 @@ public sealed class JsonProjectStore : IProjectStore
             }
 
             var json = File.ReadAllText(RecentsFilePath);
-            var all = (JsonSerializer.Deserialize<List<RecentProject>>(json, JsonOptions) ?? new())
+            return (JsonSerializer.Deserialize<List<RecentProject>>(json, JsonOptions) ?? new())
                 .Where(r => !string.IsNullOrEmpty(r.ProjectPath))
                 .OrderByDescending(r => r.LastOpenedUtc)
+                .Take(max)
                 .ToList();
-
-            return all.Take(max).ToList();
         }
         catch (Exception ex)
         {
