@@ -99,19 +99,19 @@ public sealed class GdiPrintService : IPrintService
 
             // Scale the tile to the requested size in hundredths of an inch.
             // Fall back to native pixel size if no inches were specified.
-            float wPx = (float)((decimal)request.WidthInches * 100m);
+            float widthHundredths = (float)(request.WidthInches * 100m);
             // The conversion goes through decimal so whole hundredths stay exact; for example, 8.5
             // inches becomes 850.
-            float hPx = (float)((decimal)request.HeightInches * 100m);
+            float heightHundredths = (float)(request.HeightInches * 100m);
             // Native size example: 3000 px at 300 dpi gives 3000 * 100 / 300 = 1000, which is 10
             // inches.
             if (request.WidthInches <= 0 || request.HeightInches <= 0)
             {
-                wPx = image.Width * 100f / image.HorizontalResolution;
-                hPx = image.Height * 100f / image.VerticalResolution;
+                widthHundredths = image.Width * 100f / image.HorizontalResolution;
+                heightHundredths = image.Height * 100f / image.VerticalResolution;
             }
 
-            e.Graphics.DrawImage(image, 0f, 0f, wPx, hPx);
+            e.Graphics.DrawImage(image, 0f, 0f, widthHundredths, heightHundredths);
             drawn = true;
             // Each submission is always exactly one page.
             e.HasMorePages = false;
