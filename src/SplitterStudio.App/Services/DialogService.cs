@@ -24,9 +24,9 @@ public sealed class DialogService : IDialogService
         _owner = owner;
     }
 
-    private Windows.Storage.Pickers.FileOpenPicker CreateImagePicker()
+    private FileOpenPicker CreateImagePicker()
     {
-        var picker = new Windows.Storage.Pickers.FileOpenPicker
+        var picker = new FileOpenPicker
         {
             SuggestedStartLocation = PickerLocationId.PicturesLibrary,
             ViewMode = PickerViewMode.Thumbnail,
@@ -52,7 +52,7 @@ public sealed class DialogService : IDialogService
 
     public async Task<string?> PickOpenProject()
     {
-        var picker = new Windows.Storage.Pickers.FileOpenPicker
+        var picker = new FileOpenPicker
         {
             SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
         };
@@ -65,7 +65,7 @@ public sealed class DialogService : IDialogService
 
     public async Task<string?> PickSaveProject(string suggestedName)
     {
-        var picker = new Windows.Storage.Pickers.FileSavePicker
+        var picker = new FileSavePicker
         {
             SuggestedFileName = suggestedName,
             SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
@@ -79,7 +79,7 @@ public sealed class DialogService : IDialogService
 
     public async Task<string?> PickFolder(string title)
     {
-        var picker = new Windows.Storage.Pickers.FolderPicker
+        var picker = new FolderPicker
         {
             SuggestedStartLocation = PickerLocationId.Desktop,
         };

@@ -82,7 +82,7 @@ public sealed record TileLayout
     {
         var warnings = new List<string>();
 
-        // 1. Actual printed DPI vs. target.
+        // Actual printed DPI vs. target.
         if (layout.ScaleFactor > 1.0005m)
         {
             warnings.Add(
